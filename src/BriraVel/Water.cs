@@ -118,7 +118,7 @@ namespace BriraVel
             box.size = s;
         }
 
-        static Look LookNamed(string n)
+        internal static Look LookNamed(string n)
         {
             if (string.Equals(n, "Murk", StringComparison.OrdinalIgnoreCase)) return Murk;
             if (string.Equals(n, "Dusk", StringComparison.OrdinalIgnoreCase)) return Dusk;
@@ -264,9 +264,12 @@ namespace BriraVel
             return false;
         }
 
-        // Builds a large grid mesh in the game's Unlit/Water shader, or in a plain material when that
-        // shader isn't loaded. With the shader the mesh goes on the WaterCamera layer.
-        static GameObject MakeSurface(Scene scene, Vector3 at, Look look, out string info)
+        // Whether the game's Unlit/Water shader was found.
+        internal static bool HasShader { get { return _waterShader != null; } }
+
+        // The game's Unlit/Water material in the look's colours, or a plain one when that shader
+        // isn't loaded.
+        internal static Material WaterMaterial(Look look, out string info)
         {
             if (_waterShader == null) _waterShader = Shader.Find("Unlit/Water");
             Material mat;
@@ -309,6 +312,14 @@ namespace BriraVel
                 info = "plain surface (no Unlit/Water shader loaded)";
             }
             mat.name = "AGD_MapKitWater";
+            return mat;
+        }
+
+        // Builds a large grid mesh in the game's Unlit/Water shader, or in a plain material when that
+        // shader isn't loaded. With the shader the mesh goes on the WaterCamera layer.
+        static GameObject MakeSurface(Scene scene, Vector3 at, Look look, out string info)
+        {
+            Material mat = WaterMaterial(look, out info);
 
             var go = new GameObject("AGD_MapKitWaterSurface");
             SceneManager.MoveGameObjectToScene(go, scene);
