@@ -212,6 +212,7 @@ namespace BriraVel
                 Kit.OnShutdown(() =>
                 {
                     SceneManager.sceneLoaded -= OnSceneLoaded;
+                    _scenes.Clear();
                     _hooked = false;
                 });
             }

@@ -188,7 +188,7 @@ namespace Hazards
     {
         public enum ForceType
         {
-            // along the damager's forward
+            // from forcePoint to the victim when one is set, else along the damager's forward
             Direct = 0,
             // from forcePoint to the victim
             Away,
@@ -225,7 +225,7 @@ namespace Hazards
             if (OnHitCharacter != null) OnHitCharacter(victim);
             if (rc == null) return;
             Vector3 dir;
-            if (forceType == ForceType.Away)
+            if (forceType == ForceType.Away || forceType == ForceType.Direct && forcePoint != null)
                 dir = victim.transform.position - (forcePoint != null ? forcePoint.position : transform.position);
             else if (forceType == ForceType.AwayFromSelf)
                 dir = victim.transform.position - transform.position;

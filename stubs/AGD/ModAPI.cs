@@ -144,8 +144,12 @@ namespace AGD.ModAPI
             _local = local;
         }
 
+        // Stand-in extra: every message sent, oldest first, as "clients <message>" or "server <message>".
+        public List<string> Sent { get; } = new List<string>();
+
         public void SendToClients(string message, Action<ModWriter> write)
         {
+            Sent.Add("clients " + message);
             Action<ModReader> handler;
             if (message == null || !_client.TryGetValue(message, out handler)) return;
             handler(new ModReader(Write(write)));
@@ -153,6 +157,7 @@ namespace AGD.ModAPI
 
         public void SendToServer(string message, Action<ModWriter> write)
         {
+            Sent.Add("server " + message);
             Action<IModPlayer, ModReader> handler;
             if (message == null || !_server.TryGetValue(message, out handler)) return;
             handler(_local, new ModReader(Write(write)));

@@ -486,7 +486,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static double _time, _fixedTime;
+        internal static double _time, _fixedTime, _nextFixed;
         internal static float _delta = 1f / 60f;
         internal static bool _inFixed;
         public static float time { get { return (float)timeAsDouble; } }
@@ -688,12 +688,16 @@ namespace UnityEngine
 
         public static void Step()
         {
+            // destroys asked for between frames (by the host) are done before the frame, as Unity does before the next frame
+            DestroyDue();
             Time.frameCount++;
             Time._delta = FrameTime;
             Time._time += FrameTime;
-            while (Time._fixedTime + Time.fixedDeltaTime <= Time._time + 1e-7)
+            // As in Unity, the first fixed step comes at time 0, before the first Update.
+            while (Time._nextFixed <= Time._time + 1e-7)
             {
-                Time._fixedTime += Time.fixedDeltaTime;
+                Time._fixedTime = Time._nextFixed;
+                Time._nextFixed += Time.fixedDeltaTime;
                 Time._inFixed = true;
                 try
                 {
@@ -708,6 +712,10 @@ namespace UnityEngine
             Each("Update");
             Resume(false);
             Each("LateUpdate");
+            DestroyDue();
+        }
+        static void DestroyDue()
+        {
             for (int i = 0; i < Pending.Count; i++)
             {
                 if (Pending[i].Value > Time._time + 1e-9) continue;
@@ -732,7 +740,7 @@ namespace UnityEngine
             SceneManager.ResetAll();
             AssetBundle.UnloadAll();
             Physics.Clear();
-            Time._time = Time._fixedTime = 0;
+            Time._time = Time._fixedTime = Time._nextFixed = 0;
             Time.frameCount = 0;
             Resetting?.Invoke();
         }

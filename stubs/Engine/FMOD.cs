@@ -385,6 +385,9 @@ namespace FMODUnity
         /// unpaused, "oneshot &lt;guid&gt;", "event &lt;guid&gt; start" / "stop". Cleared on EngineLoop.Reset.</summary>
         public static readonly List<string> Played = FMOD.Registry.Played;
 
+        /// <summary>Stand-in extra: the channels played since the last reset, oldest first, with their settings.</summary>
+        public static IEnumerable<FMOD.PlayState> Channels => FMOD.Registry.Channels.Values;
+
         public static FMOD.System CoreSystem => default;
 
         public static FMOD.Studio.System StudioSystem => default;
