@@ -151,7 +151,6 @@ namespace UnityEngine
 
         public Transform transform { get { return _transform; } }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
         public bool activeSelf { get { return _active; } }
         public bool activeInHierarchy
@@ -287,7 +286,7 @@ namespace UnityEngine
         }
         static GameObject Copy(GameObject src, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs, int scene)
         {
-            var go = new GameObject(src.name, scene) { layer = src.layer, tag = src.tag, isStatic = src.isStatic };
+            var go = new GameObject(src.name, scene) { layer = src.layer, isStatic = src.isStatic };
             go._active = src._active;
             map[src] = go;
             foreach (Component c in src._components)
@@ -350,7 +349,6 @@ namespace UnityEngine
 
         public GameObject gameObject { get { return _go; } }
         public Transform transform { get { return _go != null ? _go._transform : null; } }
-        public string tag { get { return _go.tag; } set { _go.tag = value; } }
 
         /// <summary>Runs right after the component is attached, before Awake (stand-in hook).</summary>
         protected internal virtual void OnAttached() { }
@@ -434,7 +432,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress { get { return isDone ? 1f : 0f; } }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -493,7 +490,6 @@ namespace UnityEngine
         public static double timeAsDouble { get { return _inFixed ? _fixedTime : _time; } }
         public static float deltaTime { get { return _inFixed ? fixedDeltaTime : _delta; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return (float)_fixedTime; } }
         public static float unscaledTime { get { return time; } }
         public static double unscaledTimeAsDouble { get { return timeAsDouble; } }
         public static float unscaledDeltaTime { get { return deltaTime; } }
@@ -828,10 +824,7 @@ namespace UnityEngine.SceneManagement
         internal readonly int handle;
         internal Scene(int h) { handle = h; }
         public string name { get { return SceneManager.Data(handle)?.Name; } }
-        public string path { get { return SceneManager.Data(handle)?.Path ?? ""; } }
         public bool isLoaded { get { return SceneManager.Data(handle)?.Loaded ?? false; } }
-        public int rootCount { get { return SceneManager.Roots(handle).Count; } }
-        public bool IsValid() { return SceneManager.Data(handle) != null; }
         public GameObject[] GetRootGameObjects() { return isLoaded ? SceneManager.Roots(handle).ToArray() : new GameObject[0]; }
         public static bool operator ==(Scene a, Scene b) { return a.handle == b.handle; }
         public static bool operator !=(Scene a, Scene b) { return a.handle != b.handle; }
@@ -842,7 +835,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal sealed class SceneData { public int Handle; public string Name, Path; public bool Loaded = true; public readonly List<GameObject> Roots = new List<GameObject>(); }
+        internal sealed class SceneData { public int Handle; public string Name; public bool Loaded = true; public readonly List<GameObject> Roots = new List<GameObject>(); }
         static readonly Dictionary<int, SceneData> _scenes = new Dictionary<int, SceneData>();
         static readonly List<GameObject> _none = new List<GameObject>();
         static int _next = 1, _active;
@@ -851,15 +844,14 @@ namespace UnityEngine.SceneManagement
         static int _loadingInto;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
         internal static SceneData Data(int h) { return _scenes.TryGetValue(h, out SceneData d) ? d : null; }
         internal static List<GameObject> Roots(int h) { return Data(h)?.Roots ?? _none; }
         // Where a new GameObject goes: the scene being loaded, else the active scene.
-        internal static int Target { get { if (Loading) return _loadingInto; if (_active == 0) _active = Add("Main", "").Handle; return _active; } }
-        static SceneData Add(string name, string path)
+        internal static int Target { get { if (Loading) return _loadingInto; if (_active == 0) _active = Add("Main").Handle; return _active; } }
+        static SceneData Add(string name)
         {
-            var d = new SceneData { Handle = _next++, Name = name, Path = path };
+            var d = new SceneData { Handle = _next++, Name = name };
             _scenes[d.Handle] = d;
             return d;
         }
@@ -868,24 +860,22 @@ namespace UnityEngine.SceneManagement
         internal static void Move(GameObject go, int scene)
         {
             if (go.transform.parent != null || go._scene == scene) return;
-            if (scene == DontDestroyScene && Data(scene) == null) { var d = Add("DontDestroyOnLoad", ""); DontDestroyScene = d.Handle; scene = d.Handle; }
+            if (scene == DontDestroyScene && Data(scene) == null) { var d = Add("DontDestroyOnLoad"); DontDestroyScene = d.Handle; scene = d.Handle; }
             RootRemove(go);
             go.transform.SetSceneTree(scene);
             RootAdd(go);
         }
         internal static void ResetAll() { _scenes.Clear(); _active = 0; DontDestroyScene = -1; }
 
-        public static int sceneCount { get { return _scenes.Values.Count(s => s.Loaded && s.Handle != DontDestroyScene); } }
         public static Scene GetActiveScene() { return new Scene(Target); }
         public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; _active = scene.handle; return true; }
-        public static Scene GetSceneByName(string name) { return new Scene(_scenes.Values.FirstOrDefault(s => s.Loaded && s.Name == name)?.Handle ?? 0); }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go == null || !scene.isLoaded) throw new ArgumentException("MoveGameObjectToScene needs a GameObject and a loaded scene");
             Move(go, scene.handle);
         }
         /// <summary>An empty scene, loaded additively (Unity's CreateScene).</summary>
-        public static Scene CreateScene(string sceneName) { return new Scene(Add(sceneName, "").Handle); }
+        public static Scene CreateScene(string sceneName) { return new Scene(Add(sceneName).Handle); }
 
         /// <summary>Loads a scene that a loaded AssetBundle holds, by name or path. sceneLoaded is raised after the objects' Awake and OnEnable.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -894,7 +884,7 @@ namespace UnityEngine.SceneManagement
             if (src == null) throw new ArgumentException("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
             if (mode == LoadSceneMode.Single)
                 foreach (SceneData d in _scenes.Values.Where(s => s.Loaded && s.Handle != DontDestroyScene).ToList()) Unload(d);
-            SceneData data = Add(src.Name, src.Path);
+            SceneData data = Add(src.Name);
             if (mode == LoadSceneMode.Single || _active == 0) _active = data.Handle;
             bool outer = Loading; int before = _loadingInto;
             Loading = true; _loadingInto = data.Handle;
@@ -916,7 +906,6 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject g in d.Roots.ToList()) g.DestroyNow();
             d.Loaded = false;
             if (_active == d.Handle) _active = _scenes.Values.FirstOrDefault(s => s.Loaded && s.Handle != DontDestroyScene)?.Handle ?? 0;
-            sceneUnloaded?.Invoke(new Scene(d.Handle));
         }
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
         public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
         public static int NameToLayer(string layerName) { return Array.IndexOf(Names, layerName); }
-        public static string LayerToName(int layer) { return layer >= 0 && layer < Names.Length ? Names[layer] ?? "" : ""; }
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -36,7 +35,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
-        public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
     }
 
     public class Collider : Component
@@ -123,9 +121,7 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         static readonly HashSet<KeyValuePair<Collider, Collider>> _touching = new HashSet<KeyValuePair<Collider, Collider>>();
 
@@ -134,7 +130,7 @@ namespace UnityEngine
         static bool Hits(Collider c, int mask, QueryTriggerInteraction q)
         {
             if (!c.Live || (mask & (1 << c.gameObject.layer)) == 0) return false;
-            if (c.isTrigger && (q == QueryTriggerInteraction.Ignore || q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers)) return false;
+            if (c.isTrigger && q == QueryTriggerInteraction.Ignore) return false;
             return true;
         }
 
@@ -199,7 +195,7 @@ namespace UnityEngine
             return Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
         }
 
-        internal static void Forget(Collider c) { _touching.RemoveWhere(p => p.Key == c || p.Value == c || (object)p.Key == c || (object)p.Value == c); }
+        internal static void Forget(Collider c) { _touching.RemoveWhere(p => ReferenceEquals(p.Key, c) || ReferenceEquals(p.Value, c)); }
 
         // The fixed step: bodies move, then trigger pairs are found from overlapping bounds and messaged.
         internal static void Step()
