@@ -261,12 +261,6 @@ namespace Character
             return _builtIn.TryGetValue(effect, out end) && end > Now();
         }
 
-        // Stand-in extra: puts a built-in effect on for that long.
-        public void AddStatusEffect(StatusEffect effect, float seconds)
-        {
-            _builtIn[effect] = Now() + seconds;
-        }
-
         protected override void AfterClone()
         {
             base.AfterClone();

@@ -34,7 +34,6 @@ namespace AGD.ModAPI
     public interface IModPlayer
     {
         int ClientId { get; }
-        string Name { get; }
     }
 
     // Writes the values of one message into a byte buffer.

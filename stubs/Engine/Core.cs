@@ -12,18 +12,16 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum Space { World = 0, Self = 1 }
+    public enum HideFlags { DontSave = 52 }
+    public enum Space { Self = 1 }
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public class Object
     {
@@ -78,11 +76,9 @@ namespace UnityEngine
             SceneManager.Move(go, SceneManager.DontDestroyScene);
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return Clone(original, null, false, null, null); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return Clone(original, parent, false, null, null); }
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object { return Clone(original, parent, instantiateInWorldSpace, null, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return Clone(original, null, true, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return Clone(original, parent, true, position, rotation); }
 
         static T Clone<T>(T original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot) where T : Object
         {
@@ -134,7 +130,6 @@ namespace UnityEngine
         [NonSerialized] internal int _scene;
         [NonSerialized] bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, SceneManager.Target) { }
         public GameObject(string name, params Type[] components) : this(name)
         {
@@ -229,7 +224,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -355,10 +349,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return _go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return _go.GetComponent(type); }
-        public T[] GetComponents<T>() { return _go.GetComponents<T>(); }
         public T GetComponentInParent<T>() { return _go.GetComponentInParent<T>(); }
-        public T GetComponentInParent<T>(bool includeInactive) { return _go.GetComponentInParent<T>(includeInactive); }
-        public T GetComponentInChildren<T>() { return _go.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return _go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return _go.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _go.GetComponentsInChildren<T>(includeInactive); }
@@ -412,7 +403,6 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Done = true; _routines?.Remove(routine); } }
         public void StopAllCoroutines()
         {
             if (_routines == null) return;
@@ -559,14 +549,7 @@ namespace UnityEngine
             Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x != 0 ? l.x / s.x : 0, s.y != 0 ? l.y / s.y : 0, s.z != 0 ? l.z / s.z : 0);
         }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public void Rotate(Vector3 eulers) { Rotate(eulers, Space.Self); }
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation;
-        }
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
             if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
@@ -594,7 +577,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || p != null && p.IsChildOf(this)) return;
@@ -817,7 +799,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene : IEquatable<Scene>
     {

@@ -12,22 +12,18 @@ namespace FMOD
         OK,
         ERR_FILE_NOTFOUND,
         ERR_INVALID_HANDLE,
-        ERR_INVALID_PARAM,
         ERR_STUDIO_NOT_LOADED,
     }
 
     [global::System.Flags]
     public enum MODE : uint
     {
-        DEFAULT = 0x00000000,
         LOOP_OFF = 0x00000001,
         LOOP_NORMAL = 0x00000002,
         LOOP_BIDI = 0x00000004,
         _2D = 0x00000008,
         _3D = 0x00000010,
-        CREATESTREAM = 0x00000080,
         CREATESAMPLE = 0x00000100,
-        _3D_INVERSEROLLOFF = 0x00100000,
         _3D_LINEARROLLOFF = 0x00200000,
         _3D_LINEARSQUAREROLLOFF = 0x00400000,
     }
@@ -41,7 +37,7 @@ namespace FMOD
 
     public struct ATTRIBUTES_3D
     {
-        public VECTOR position, velocity, forward, up;
+        public VECTOR position, forward, up;
     }
 
     public struct GUID : global::System.IEquatable<GUID>
@@ -339,9 +335,6 @@ namespace FMOD.Studio
 
         /// <summary>False for the default instance and after release.</summary>
         public bool isValid() => Registry.Events.ContainsKey(id);
-
-        /// <summary>Stand-in extra: the instance's settings, or null when not valid.</summary>
-        public PlayState State => Registry.Events.TryGetValue(id, out var e) ? e : null;
 
         public RESULT start()
         {

@@ -150,11 +150,6 @@ namespace FishNet.Managing.Timing
 
         double _elapsed;
 
-        public void SetTickRate(ushort value)
-        {
-            if (value > 0) TickRate = value;
-        }
-
         /// <summary>How far the current tick is towards the next, 0 to 1.</summary>
         public double GetTickPercentAsDouble() => _elapsed / TickDelta;
 

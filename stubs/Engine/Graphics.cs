@@ -95,24 +95,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [NonSerialized] Mesh _instance;
-
         public Mesh sharedMesh { get; set; }
-
-        // Like Unity, the first read gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                Mesh shared = sharedMesh;
-                if (shared == null || shared == _instance) return shared;
-                _instance = Instantiate(shared);
-                _instance.name = shared.name + " Instance";
-                sharedMesh = _instance;
-                return _instance;
-            }
-            set { sharedMesh = value; }
-        }
     }
 
     // The arrays are replaced, never changed in place, so copies may share them.
@@ -277,7 +260,6 @@ namespace UnityEngine
 
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get { return constantMax; } set { constantMin = constantMax = value; } }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
 
@@ -312,9 +294,7 @@ namespace UnityEngine
             readonly ParticleSystem _ps;
             internal EmissionModule(ParticleSystem ps) { _ps = ps; }
             public MinMaxCurve rateOverTime { get { return _ps._s.rateOverTime; } set { _ps._s.rateOverTime = value; } }
-            public int burstCount { get { return _ps._s.bursts.Length; } }
             public void SetBursts(Burst[] bursts) { _ps._s.bursts = (Burst[])bursts.Clone(); }
-            public Burst GetBurst(int index) { return _ps._s.bursts[index]; }
         }
 
         public struct ShapeModule
@@ -470,7 +450,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { _floats[name] = value; }
 
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
 
         protected internal override void AfterClone()
@@ -487,7 +466,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { sRGB = 2 }
 
@@ -726,13 +705,11 @@ namespace UnityEngine
 
     // ---- animation ----
 
-    public enum HumanBodyBones { Hips = 0, Spine = 7, Chest = 8, Neck = 9, Head = 10 }
+    public enum HumanBodyBones { Spine = 7 }
 
     public sealed class AnimationClip : Object
     {
         public AnimationClip() { }
-        // Seconds; the AssetBundle loader may set it.
-        public float length { get; internal set; }
     }
 
     public class RuntimeAnimatorController : Object
@@ -750,7 +727,6 @@ namespace UnityEngine
     {
         Dictionary<AnimationClip, AnimationClip> _overrides = new Dictionary<AnimationClip, AnimationClip>();
 
-        public AnimatorOverrideController() { }
         public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
 
         RuntimeAnimatorController _controller;
@@ -783,12 +759,6 @@ namespace UnityEngine
             set { if (value == null) _overrides.Remove(original); else _overrides[original] = value; }
         }
 
-        public AnimationClip this[string name]
-        {
-            get { AnimationClip c = Originals().Find(x => x.name == name); return c != null ? this[c] : null; }
-            set { AnimationClip c = Originals().Find(x => x.name == name); if (c != null) this[c] = value; }
-        }
-
         // One pair per original clip; the value is null where nothing overrides it.
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> overrides)
         {
@@ -814,8 +784,6 @@ namespace UnityEngine
     {
         List<int> _triggers = new List<int>();
         Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
-
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
         /// <summary>Stand-in extra: every trigger set so far, oldest first.</summary>
         public IReadOnlyList<int> Triggers { get { return _triggers; } }

@@ -8,9 +8,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
 
     public struct LayerMask
     {
@@ -34,7 +34,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     public class Collider : Component
@@ -78,12 +77,10 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get { return linearVelocity; } set { linearVelocity = value; } }
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public void MovePosition(Vector3 position) { transform.position = position; }
         public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;

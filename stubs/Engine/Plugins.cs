@@ -331,22 +331,11 @@ namespace UnityEngine.Localization.Settings
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public struct AsyncOperationHandle
-    {
-        internal AsyncOperationHandle(object result) { Result = result; IsDone = true; }
-
-        public bool IsDone { get; }
-        public object Result { get; }
-    }
-
     public struct AsyncOperationHandle<T>
     {
         internal AsyncOperationHandle(T result) { Result = result; IsDone = true; }
 
         public bool IsDone { get; }
         public T Result { get; }
-
-        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<T> handle)
-            => new AsyncOperationHandle(handle.Result);
     }
 }
