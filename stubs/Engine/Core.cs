@@ -600,12 +600,11 @@ namespace UnityEngine
             if (p != null) { p._children.Add(this); SetScene(p._go._scene); }
             else SceneManager.RootAdd(_go);
         }
-        void SetScene(int scene)
+        internal void SetScene(int scene)
         {
             _go._scene = scene;
             foreach (Transform c in _children) c.SetScene(scene);
         }
-        internal void SetSceneTree(int scene) { SetScene(scene); }
     }
 
     public sealed class RectTransform : Transform
@@ -844,7 +843,7 @@ namespace UnityEngine.SceneManagement
             if (go.transform.parent != null || go._scene == scene) return;
             if (scene == DontDestroyScene && Data(scene) == null) { var d = Add("DontDestroyOnLoad"); DontDestroyScene = d.Handle; scene = d.Handle; }
             RootRemove(go);
-            go.transform.SetSceneTree(scene);
+            go.transform.SetScene(scene);
             RootAdd(go);
         }
         internal static void ResetAll() { _scenes.Clear(); _active = 0; DontDestroyScene = -1; }
