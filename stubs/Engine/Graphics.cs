@@ -362,22 +362,37 @@ namespace UnityEngine
         // One instance per name, made again once destroyed (EngineLoop.Reset destroys everything).
         static readonly Dictionary<string, Shader> _byName = new Dictionary<string, Shader>();
 
-        bool _supported;
+        // The properties a shader the game loads declares (Load).
+        readonly HashSet<string> _properties = new HashSet<string>();
+        bool _supported, _loaded;
 
         Shader() { }
 
         public bool isSupported { get { return _supported; } }
 
-        // The game's own shaders: URP/Lit only.
+        // The game's own shaders: URP/Lit and those the game has loaded (Load).
         public static Shader Find(string name)
         {
-            return name == LitName ? Named(LitName, true) : null;
+            if (name == LitName) return Named(LitName, true);
+            return name != null && _byName.TryGetValue(name, out Shader s) && s != null && s._loaded ? s : null;
+        }
+
+        /// <summary>
+        /// Stand-in extra (not Unity API), for the game's part: loads one of the game's own shaders,
+        /// declaring its properties; Find knows it from then on, until the engine is reset.
+        /// </summary>
+        public static Shader Load(string name, params string[] properties)
+        {
+            Shader s = Named(name, true);
+            s._supported = s._loaded = true;
+            s._properties.UnionWith(properties);
+            return s;
         }
 
         /// <summary>
         /// Stand-in extra (not Unity API), for the AssetBundle loader and tests: the shader of that
         /// name, made once. URP/Lit is always supported; for other names "supported" applies when it
-        /// is first made. Find still knows URP/Lit only.
+        /// is first made. Find knows URP/Lit and the shaders made by Load only.
         /// </summary>
         public static Shader Named(string name, bool supported)
         {
@@ -388,7 +403,7 @@ namespace UnityEngine
             return s;
         }
 
-        internal bool Declares(string property) { return name == LitName && LitProperties.Contains(property); }
+        internal bool Declares(string property) { return (name == LitName ? LitProperties : _properties).Contains(property); }
     }
 
     public class Material : Object
@@ -804,6 +819,7 @@ namespace UnityEngine
         protected internal override void AfterClone()
         {
             base.AfterClone();
+            _triggers = new List<int>(_triggers);
             _bones = new Dictionary<HumanBodyBones, Transform>(_bones);
         }
     }

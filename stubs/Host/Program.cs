@@ -35,6 +35,10 @@ design.levels.Add(new Core.GameDesignData.MapEntry
 });
 int ownMaps = design.levels.Count;
 ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>().name = "Caprasimo";   // the game's UI font
+Shader.Load("Unlit/Water", "_ShallowColor", "_DeepColor", "_CausticColor", "_FoamColor", "_FogColor", "_HasFog",
+    "_GlobalScale", "_WorleyScale", "_RippleScale", "_CausticFade", "_CausticBlur", "_HasFoam", "_FoamScale", "_FoamSize",
+    "_FoamBlur", "_DepthFade", "_IsMoving", "_Speed", "_SimplexScale", "_IsDeforming", "_Amp", "_OffsetSpeed",
+    "_OffsetDirection");                                                       // the game's water shader
 foreach (string item in new[] { "Train", "Anchor" })
 {
     var it = ScriptableObject.CreateInstance<Items.Item>();
@@ -46,7 +50,7 @@ foreach (string item in new[] { "Train", "Anchor" })
 var net = new GameObject("NetworkManager");
 UnityEngine.Object.DontDestroyOnLoad(net);
 var nm = net.AddComponent<FishNet.Managing.NetworkManager>();
-var pedestal = EngineLoop.Prefab("ItemDropPedestal", typeof(FishNet.Object.NetworkObject), typeof(Items.ItemDropPedestal));
+var pedestal = EngineLoop.Prefab("ItemDropPedestal", typeof(FishNet.Object.NetworkObject), typeof(Items.ItemDropPedestal), typeof(Animator));
 nm.SpawnablePrefabs.AddObject(EngineLoop.Prefab("SharkBite", typeof(FishNet.Object.NetworkObject), typeof(Game.SharkHazard)).GetComponent<FishNet.Object.NetworkObject>());
 nm.SpawnablePrefabs.AddObject(EngineLoop.Prefab("Cannon", typeof(FishNet.Object.NetworkObject), typeof(Hazards.Cannon)).GetComponent<FishNet.Object.NetworkObject>());
 nm.SpawnablePrefabs.AddObject(EngineLoop.Prefab("Catapult", typeof(FishNet.Object.NetworkObject), typeof(Hazards.Cannon)).GetComponent<FishNet.Object.NetworkObject>());
@@ -99,6 +103,7 @@ foreach (var level in design.levels.Skip(ownMaps).ToList())
 {
     Debug.Log("[game] loading map " + level.scenes[0]);
     dispute.StateMachine.CurrentState = Core.DisputeRoundState.Waiting;
+    rounds.RoundStart = Time.time;   // each map's round clock starts with that map
     SceneManager.LoadScene(level.scenes[0], LoadSceneMode.Single);
     Scene scene = SceneManager.GetActiveScene();
     var spawn = scene.GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Game.SpawnPoint>()).First();

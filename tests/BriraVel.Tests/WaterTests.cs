@@ -54,6 +54,35 @@ namespace BriraVel.Tests
         }
 
         [Fact]
+        public void SeaAndWaterZoneUseTheGameShaderWhenItIsLoaded()
+        {
+            using (var w = new World().Kit())
+            {
+                Shader.Load("Unlit/Water", "_ShallowColor", "_DeepColor", "_FoamColor");
+                SharkPrefab(w);
+                Scene s = w.Map();
+                w.Box("Floor", Vector3.zero, new Vector3(10, 1, 10));
+                Spot(new Vector3(0, 2, 0));
+                new GameObject("Pool").AddComponent<BoxCollider>().size = new Vector3(6, 1, 4);
+                w.Apply(s, "{'water': {'y': -1, 'look': 'Murk'}, 'zones': [{'root': 'Pool', 'water': 'Dusk'}]}");
+
+                Assert.True(w.Logged("1 return points, Unlit/Water surface"));
+                Assert.True(w.Logged("Pool 6.0x4.0 m (Unlit/Water surface, puts out fire)"));
+                int waterCamera = LayerMask.NameToLayer("WaterCamera");
+                var sea = GameObject.Find("AGD_MapKitWaterSurface");
+                var zone = GameObject.Find("AGD_MapKitZone_Pool").transform.Find("AGD_MapKitZoneWater").gameObject;
+                Assert.Equal(waterCamera, sea.layer);
+                Assert.Equal(waterCamera, zone.layer);
+                Material seaMat = sea.GetComponent<MeshRenderer>().sharedMaterial, zoneMat = zone.GetComponent<MeshRenderer>().sharedMaterial;
+                Assert.Equal("Unlit/Water", seaMat.shader.name);
+                Assert.Equal(Water.Murk.Shallow, seaMat.GetColor("_ShallowColor"));
+                Assert.Equal(Water.Murk.Foam, seaMat.GetColor("_FoamColor"));
+                Assert.Equal(Water.Dusk.Deep, zoneMat.GetColor("_DeepColor"));
+                Assert.False(seaMat.HasProperty("_CausticColor"));   // not declared, so not set
+            }
+        }
+
+        [Fact]
         public void WaterNeedsASharkPrefabAndASpotOverAFloor()
         {
             using (var w = new World().Kit())
