@@ -37,6 +37,7 @@ namespace AGDKit {
       // shutdown so a later load hooks again.
       if (!_hooked) { _hooked = true; Kit.OnShutdown(() => {
         foreach (var v in _sounds.Values) v.release();
+        foreach (var k in _groups.Keys) RuntimeManager.GetBus(k).unlockChannelGroup();
         _sounds.Clear(); _groups.Clear(); _hooked = false;
       }); }
       return s;
@@ -56,6 +57,8 @@ namespace AGDKit {
         b.lockChannelGroup();
         RuntimeManager.StudioSystem.flushCommands();
         if (b.getChannelGroup(out g) == RESULT.OK) { _groups[bus] = g; return g; }
+        // No group came of the lock, so it is let go again.
+        b.unlockChannelGroup();
       } catch (Exception e) { Kit.Warn("bus " + bus + ": " + e.Message); }
       RuntimeManager.CoreSystem.getMasterChannelGroup(out g);   // fallback
       return g;

@@ -107,9 +107,12 @@ namespace AGDKit {
                 _root.transform.SetParent(null, false);   // drop out of the stack now, not "at end of frame"
                 UnityEngine.Object.Destroy(_root);
                 // The bar has already been unparented, so childCount no longer includes it, and
-                // the last bar removed takes the shared canvas with it.
-                if (canvasTransform != null && canvasTransform.childCount == 0)
+                // the last bar removed takes the shared canvas with it. It is switched off first,
+                // so a bar created before the end of the frame gets a new canvas.
+                if (canvasTransform != null && canvasTransform.childCount == 0) {
+                    canvasTransform.gameObject.SetActive(false);
                     UnityEngine.Object.Destroy(canvasTransform.gameObject);
+                }
             }
             _root = null; _view = null;
         }
@@ -237,8 +240,8 @@ namespace AGDKit {
                 Frames++;
 
                 // The Caprasimo asset may show up after the texts were built; look for it
-                // now and then and repaint the texts once it is there.
-                if (_font == null && Frames % 30 == 0 && Font() != null) { Face(_label); Face(_value); }
+                // now and then and repaint this bar's texts once it is there.
+                if ((_font == null || _label.font != _font) && Frames % 30 == 0 && Font() != null) { Face(_label); Face(_value); }
 
                 _group.alpha = _alpha;
 

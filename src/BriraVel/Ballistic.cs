@@ -21,7 +21,7 @@ namespace BriraVel
                 Dv=D/f; Vy=(dh + g*T/drag)/f - g/drag;
                 // T2 is the time at which the vertical speed reaches zero; it is 0 when the arc
                 // starts going down.
-                float T2 = (Vy+g/drag)>0f ? -Mathf.Log(g/drag/(Vy+g/drag))/drag : 0f;
+                float T2 = Vy>0f ? -Mathf.Log(g/drag/(Vy+g/drag))/drag : 0f;
                 apex = a.y + (Vy+g/drag)*((1f-Mathf.Exp(-drag*T2))/drag) - g*T2/drag;
             }
             return (D>0.01f ? d/D*Dv : Vector3.zero) + Vector3.up*Vy;

@@ -147,10 +147,10 @@ namespace BriraVel
             // eight seconds, so the cut to zero is not visible.
             float a = t < 8f ? _amp * Mathf.Exp(-0.55f * t) * Mathf.Sin(t * 2.4f) : 0f;
             // The axis is a world direction, so it is turned into the parent's space before it is
-            // applied under the local rest rotation.
-            Pivot.localRotation = _rest * Quaternion.AngleAxis(a,
+            // applied over the local rest rotation.
+            Pivot.localRotation = Quaternion.AngleAxis(a,
                                                                Pivot.parent != null ? Pivot.parent.InverseTransformDirection(_axis)
-                                                                                    : _axis);
+                                                                                    : _axis) * _rest;
         }
 
         /// <summary>

@@ -138,9 +138,9 @@ namespace BriraVel
                 // 17°. After 8 s it is set to zero; by then it is under half a degree.
                 float decay = t < 8f ? _amp * Mathf.Exp(-0.55f * t) * Mathf.Sin(t * 2.4f) : 0f;
                 // _axis is in world space, but localRotation is relative to the parent, so the
-                // axis is moved into the parent's space.
+                // axis is moved into the parent's space and the swing turns the rest pose about it.
                 Vector3 axis = Pivot.parent != null ? Pivot.parent.InverseTransformDirection(_axis) : _axis;
-                Pivot.localRotation = _rest * Quaternion.AngleAxis(decay, axis);
+                Pivot.localRotation = Quaternion.AngleAxis(decay, axis) * _rest;
             }
         }
 

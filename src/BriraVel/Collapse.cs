@@ -85,6 +85,14 @@ namespace BriraVel
             // A kinematic body is reused; a non-kinematic one makes the entry fail.
             if (existing != null && !existing.isKinematic) return rootName + " has a physics Rigidbody, collapse only drives static objects";
             if (root.gameObject.isStatic) Kit.Log("[mapkit] collapse root " + rootName + " is marked static: batched meshes stay put while the collider moves");
+            // The numbers are read once before anything is made, so a bad one fails the entry
+            // with the scene unchanged.
+            F(o, "drop", 0f); F(o, "seconds", 0f); F(o, "shake", 0f); F(o, "shakeRange", 0f); V(o["tilt"], Vector3.zero);
+            if (o["hitbox"] is JArray six && six.Count == 6)
+            {
+                foreach (JToken n in six) _ = (float)n;
+                F(o, "damage", 0f); F(o, "force", 0f); F(o, "up", 0f);
+            }
 
             var go = new GameObject("AGD_Collapse_" + rootName);
             SceneManager.MoveGameObjectToScene(go, scene);

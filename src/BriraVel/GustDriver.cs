@@ -289,7 +289,8 @@ namespace BriraVel
                 for (int i = 0; i < _bodies.Count; i++)
                 {
                     Rigidbody r = _bodies[i];
-                    if (r != null && !r.isKinematic) r.AddForce(w * Push * 0.5f * force, ForceMode.Acceleration);
+                    // Half the push as an acceleration over this frame's time, the same at any frame rate.
+                    if (r != null && !r.isKinematic) r.AddForce(w * (Push * 0.5f * force * Time.deltaTime), ForceMode.VelocityChange);
                 }
             }
 

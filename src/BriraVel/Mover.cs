@@ -53,49 +53,60 @@ namespace BriraVel
             if (root.gameObject.isStatic) Kit.Log("[mapkit] mover " + rootName + " is marked static: batched meshes stay put while the collider moves");
 
             MoverDriver d = root.gameObject.AddComponent<MoverDriver>();
-            // Travel is floored at 0.1 s and hold at 0, e.g. travel 0 becomes 0.1. Per-key values
-            // below default to these.
-            float travel = Mathf.Max(0.1f, F(o, "travel", 3f)), hold = Mathf.Max(0f, F(o, "hold", 0f));
-            JArray keys = o["keys"] as JArray;
-            if (keys != null)
-                foreach (JToken t in keys)
-                {
-                    JObject k = t as JObject;
-                    if (k == null) continue;
-                    // Missing "at" or "rot" becomes the zero vector; non-object keys are skipped.
-                    d.Keys.Add(new MoverDriver.Key { At = V(k["at"], Vector3.zero), Rot = V(k["rot"], Vector3.zero), Travel = Mathf.Max(0.1f, F(k, "travel", travel)), Hold = Mathf.Max(0f, F(k, "hold", hold)) });
-                }
-            // With no usable keys, one key at the zero pose with a hold of at least 1 s is used.
-            if (d.Keys.Count == 0) d.Keys.Add(new MoverDriver.Key { Travel = travel, Hold = Mathf.Max(1f, hold) });
-            // Any ease value other than "linear" leaves easing on.
-            d.Linear = o["ease"] != null && (string)o["ease"] == "linear";
-            d.Offset = F(o, "offset", 0f);
-            d.Spin = V(o["spin"], Vector3.zero);
-            d.WarnLead = Mathf.Max(0f, F(o, "warnLead", 0f));
-            d.Warn = warn;
-            d.Bell = o["bell"] != null ? (string)o["bell"] : null;
-            d.Loop = o["loop"] != null ? (string)o["loop"] : null;
-            // Rest pose is captured here, before any motion.
-            d.RestPos = root.position;
-            d.RestRot = root.rotation;
-            d.Always = o["always"] != null && (bool)o["always"];
-            d.Carry = o["carry"] != null && (bool)o["carry"];
+            bool ownBody = rb == null;
+            try
+            {
+                // Travel is floored at 0.1 s and hold at 0, e.g. travel 0 becomes 0.1. Per-key values
+                // below default to these.
+                float travel = Mathf.Max(0.1f, F(o, "travel", 3f)), hold = Mathf.Max(0f, F(o, "hold", 0f));
+                JArray keys = o["keys"] as JArray;
+                if (keys != null)
+                    foreach (JToken t in keys)
+                    {
+                        JObject k = t as JObject;
+                        if (k == null) continue;
+                        // Missing "at" or "rot" becomes the zero vector; non-object keys are skipped.
+                        d.Keys.Add(new MoverDriver.Key { At = V(k["at"], Vector3.zero), Rot = V(k["rot"], Vector3.zero), Travel = Mathf.Max(0.1f, F(k, "travel", travel)), Hold = Mathf.Max(0f, F(k, "hold", hold)) });
+                    }
+                // With no usable keys, one key at the zero pose with a hold of at least 1 s is used.
+                if (d.Keys.Count == 0) d.Keys.Add(new MoverDriver.Key { Travel = travel, Hold = Mathf.Max(1f, hold) });
+                // Any ease value other than "linear" leaves easing on.
+                d.Linear = o["ease"] != null && (string)o["ease"] == "linear";
+                d.Offset = F(o, "offset", 0f);
+                d.Spin = V(o["spin"], Vector3.zero);
+                d.WarnLead = Mathf.Max(0f, F(o, "warnLead", 0f));
+                d.Warn = warn;
+                d.Bell = o["bell"] != null ? (string)o["bell"] : null;
+                d.Loop = o["loop"] != null ? (string)o["loop"] : null;
+                // Rest pose is captured here, before any motion.
+                d.RestPos = root.position;
+                d.RestRot = root.rotation;
+                d.Always = o["always"] != null && (bool)o["always"];
+                d.Carry = o["carry"] != null && (bool)o["carry"];
 
-            if (rb == null) rb = root.gameObject.AddComponent<Rigidbody>();
-            rb.isKinematic = true;
-            rb.interpolation = RigidbodyInterpolation.Interpolate;
-            rb.useGravity = false;
-            d.Body = rb;
+                if (rb == null) rb = root.gameObject.AddComponent<Rigidbody>();
+                rb.isKinematic = true;
+                rb.interpolation = RigidbodyInterpolation.Interpolate;
+                rb.useGravity = false;
+                d.Body = rb;
 
-            string hb = "no hitbox";
-            JArray h = o["hitbox"] as JArray;
-            // Exactly six numbers are required: centre x y z, then size x y z. Any other length
-            // gives no hitbox.
-            if (h != null && h.Count == 6)
-                hb = Hitbox(root, d, o, new Vector3((float)h[0], (float)h[1], (float)h[2]), new Vector3((float)h[3], (float)h[4], (float)h[5]));
-            return root.name + " " + d.Keys.Count + " key(s), cycle " + d.Cycle.ToString("F1") + " s"
-                + (d.Spin != Vector3.zero ? ", spin " + d.Spin : "")
-                + ", " + hb + ", warn " + (warn != null ? warn.name : "none") + (d.Carry ? ", carries players" : "");
+                string hb = "no hitbox";
+                JArray h = o["hitbox"] as JArray;
+                // Exactly six numbers are required: centre x y z, then size x y z. Any other length
+                // gives no hitbox.
+                if (h != null && h.Count == 6)
+                    hb = Hitbox(root, d, o, new Vector3((float)h[0], (float)h[1], (float)h[2]), new Vector3((float)h[3], (float)h[4], (float)h[5]));
+                return root.name + " " + d.Keys.Count + " key(s), cycle " + d.Cycle.ToString("F1") + " s"
+                    + (d.Spin != Vector3.zero ? ", spin " + d.Spin : "")
+                    + ", " + hb + ", warn " + (warn != null ? warn.name : "none") + (d.Carry ? ", carries players" : "");
+            }
+            catch
+            {
+                // A bad value fails the entry with the root as it was: no driver, no added body.
+                UnityEngine.Object.Destroy(d);
+                if (ownBody && rb != null) UnityEngine.Object.Destroy(rb);
+                throw;
+            }
         }
         // The hitbox is a trigger child of the driven root. On each hit its force point moves 20 m
         // behind the victim, on the flat line from the box centre, so the throw goes away from the mover.

@@ -178,8 +178,8 @@ namespace BriraVel
                 if (e.Live == null) continue;
                 var no = e.Live.GetComponent<FishNet.Object.NetworkObject>();
                 // Despawn errors are swallowed so one bad object does not stop the others from
-                // being cleared.
-                try { if (no != null && no.IsSpawned) InstanceFinder.ServerManager.Despawn(no); }
+                // being cleared. One without a network object is destroyed.
+                try { if (no != null && no.IsSpawned) InstanceFinder.ServerManager.Despawn(no); else if (no == null) Destroy(e.Live); }
                 catch (Exception) { }
                 e.Live = null;
             }

@@ -151,8 +151,8 @@ namespace BriraVel
                 if (entry.Live == null) continue;
                 var no = entry.Live.GetComponent<NetworkObject>();
                 // A despawn that throws is ignored, so the remaining entries still get despawned.
-                // Live is cleared either way.
-                try { if (no != null && no.IsSpawned) InstanceFinder.ServerManager.Despawn(no); } catch { }
+                // One without a NetworkObject is destroyed. Live is cleared either way.
+                try { if (no != null && no.IsSpawned) InstanceFinder.ServerManager.Despawn(no); else if (no == null) Destroy(entry.Live); } catch { }
                 entry.Live = null;
             }
         }

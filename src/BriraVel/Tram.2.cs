@@ -181,6 +181,7 @@ namespace BriraVel
         /// Static, so it holds the offset from the most recent FixedUpdate of any tram.
         /// </summary>
         public static float LastOffset;
+        private float _offset;   // this car's own, for its warning
 
         private float L { get { return Mathf.Abs(B - A); } }
         /// <summary>
@@ -256,7 +257,7 @@ namespace BriraVel
         {
             // one physics step ahead, absolute placement, nothing accumulates
             float offset = OffsetAt(Clock() + Time.fixedDeltaTime);
-            LastOffset = offset;
+            LastOffset = _offset = offset;
             Vector3 p = Rest + (AlongX ? new Vector3(offset, 0f, 0f) : new Vector3(0f, 0f, offset));
             if (Body != null) Body.MovePosition(p);
             else transform.position = p;
@@ -266,7 +267,7 @@ namespace BriraVel
         {
             // Near means moving and within WarnRange of the starting position (offset 0), not near
             // the player.
-            bool near = Mathf.Abs(LastOffset) < WarnRange && Moving();
+            bool near = Mathf.Abs(_offset) < WarnRange && Moving();
             if (Warn != null)
             {
                 // A and B flash in turn while the car is near, both dark otherwise

@@ -164,6 +164,7 @@ namespace BriraVel
         private bool _warnLooked;
 
         public static float LastOffset;
+        private float _offset;
         private float L => Mathf.Abs(this.B - this.A);
         /// <summary>
         /// Ta is the time to reach speed, with Accel floored at 0.1. Da is the distance covered
@@ -241,7 +242,7 @@ namespace BriraVel
         {
             // where the car should be at the end of this fixed step
             var off = this.OffsetAt(this.Clock() + Time.fixedDeltaTime);
-            LastOffset = off;
+            LastOffset = _offset = off;
             var pos = this.Rest + (this.AlongX ? new Vector3(off, 0f, 0f) : new Vector3(0f, 0f, off));
             if (this.Body != null) this.Body.MovePosition(pos);
             else this.transform.position = pos;
@@ -249,9 +250,9 @@ namespace BriraVel
 
         private void Update()
         {
-            // near means the last computed offset is within WarnRange of the rest position and the
-            // car is on a run, not waiting at an end.
-            var near = Mathf.Abs(LastOffset) < this.WarnRange && Moving();
+            // near means this car's last computed offset is within WarnRange of the rest position
+            // and the car is on a run, not waiting at an end.
+            var near = Mathf.Abs(_offset) < this.WarnRange && Moving();
             if (this.Warn != null)
             {
                 _flash += Time.deltaTime;

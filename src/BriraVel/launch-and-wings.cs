@@ -52,9 +52,13 @@ namespace BriraVel
                 if (s == null || !_seen.Add(s.GetInstanceID()) || !wasActive) continue;
                 StartCoroutine(Fix(s));
             }
-            // Bounds the set. After a clear, any shark still in the scene is recorded as new on
-            // the next tick.
-            if (_seen.Count > 200) _seen.Clear();
+            // Bounds the set. After a clear, the sharks still in the scene are recorded again, so
+            // none of them counts as new on the next tick.
+            if (_seen.Count > 200)
+            {
+                _seen.Clear();
+                for (int i = 0; i < sharks.Length; i++) if (sharks[i] != null) _seen.Add(sharks[i].GetInstanceID());
+            }
         }
 
         private static Vector3 RootOf(CoreCharacterController c)
@@ -619,6 +623,7 @@ namespace BriraVel
             if (_gold != null) UnityEngine.Object.Destroy(_gold);
             if (_featherTex != null) UnityEngine.Object.Destroy(_featherTex);
             if (_sparkTex != null) UnityEngine.Object.Destroy(_sparkTex);
+            if (_template != null) UnityEngine.Object.Destroy(_template);
         }
 
         private class Rig

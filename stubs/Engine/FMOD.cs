@@ -315,6 +315,14 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
+        public RESULT unlockChannelGroup()
+        {
+            if (id <= 0 || id >= Registry.Buses.Count) return RESULT.ERR_INVALID_HANDLE;
+            Registry.Buses[id].LockAsked = false;
+            Registry.Buses[id].Group = 0;
+            return RESULT.OK;
+        }
+
         /// <summary>The group exists only after lockChannelGroup and a flushCommands.</summary>
         public RESULT getChannelGroup(out ChannelGroup group)
         {

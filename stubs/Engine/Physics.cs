@@ -9,7 +9,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1 }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyInterpolation { Interpolate = 1 }
 
     public struct LayerMask

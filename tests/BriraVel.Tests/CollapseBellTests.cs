@@ -103,6 +103,23 @@ namespace BriraVel.Tests
         }
 
         [Fact]
+        public void CollapseEntryWithABadNumberLeavesTheSceneAsItWas()
+        {
+            using (var w = new World().Kit())
+            {
+                var scene = w.Map();
+                var shed = Prop("Shed", new Vector3(0f, 2f, 0f));
+                Support("Pillar", 1);
+                w.Apply(scene, "{'collapse': [{'root': 'Shed', 'supports': ['Pillar'], 'drop': 'far'},"
+                    + " {'root': 'Shed', 'supports': ['Pillar'], 'hitbox': [0, 1, 0, 'wide', 2, 4]}]}");
+                Assert.True(w.Logged("#0 failed") && w.Logged("#1 failed"));
+                w.Step(0.1f);
+                Assert.Null(GameObject.Find("AGD_Collapse_Shed"));
+                Assert.Null(shed.GetComponent<Rigidbody>());
+            }
+        }
+
+        [Fact]
         public void CollapseGroupWithEveryPieceMissingGivesNoVerdict()
         {
             using (var w = new World().Kit())
@@ -155,6 +172,7 @@ namespace BriraVel.Tests
                 var scene = w.Map();
                 w.Server();
                 var pivot = Prop("BellPivot", new Vector3(0f, 4f, 5f));
+                pivot.rotation = Quaternion.Euler(0f, 90f, 0f);   // turned at rest, as an imported model may be
                 var slapper = w.Player(new Vector3(0f, 0f, 3f));   // facing +z, the bell 2 m ahead
                 var near = CoreCharacterController.Create("Near", new Vector3(3f, 0f, 5f), 1, false);
                 var far = CoreCharacterController.Create("Far", new Vector3(0f, 0f, 12f), 2, false);

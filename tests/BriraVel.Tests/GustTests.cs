@@ -146,8 +146,9 @@ namespace BriraVel.Tests
                 w.Server();
                 var crate = new GameObject("Crate").AddComponent<Rigidbody>();
                 crate.useGravity = false;
-                // calm to 1 s, warning to 2 s, blow to 4 s; a push of 100 adds the force to the crate's speed each frame
-                w.Apply(scene, "{'gust': {'period': 10, 'offset': 6, 'warn': 1, 'blow': 2, 'ramp': 0.5, 'push': 100, 'horn': '', 'sound': ''}}");
+                // calm to 1 s, warning to 2 s, blow to 4 s; a push of 120 is 60 m/s² on props, so each
+                // 1/60 s frame adds the force to the crate's speed (not more with frames shorter than the physics step)
+                w.Apply(scene, "{'gust': {'period': 10, 'offset': 6, 'warn': 1, 'blow': 2, 'ramp': 0.5, 'push': 120, 'horn': '', 'sound': ''}}");
                 var g = GustDriver.Instance;
                 float top = 0f;
                 for (int i = 0; i < 270; i++)

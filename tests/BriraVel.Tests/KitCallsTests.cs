@@ -114,8 +114,11 @@ namespace BriraVel.Tests
                 w.Step(0.05f);
                 Assert.True(canvas);
                 other.Destroy();
+                // a bar replacing the last one in the same frame gets a canvas of its own
+                StatusBar next = StatusBar.Create("next", null, Color.red);
                 w.Step(0.05f);
                 Assert.False(canvas);
+                Assert.True(next.Root && StatusBar.Canvas);
             }
         }
 

@@ -191,6 +191,24 @@ namespace BriraVel.Tests
         }
 
         [Fact]
+        public void MoverEntryWithABadNumberLeavesNoDriverOrBody()
+        {
+            using (var w = new World().Kit())
+            {
+                var scene = w.Map();
+                var lift = new GameObject("Lift").transform;
+                var gate = new GameObject("Gate").transform;
+                w.Apply(scene, "{'movers': [{'root': 'Lift', 'keys': [{'at': [0, 'up', 0]}]}, {'root': 'Gate', 'hitbox': [0, 1, 0, 'wide', 2, 4]}]}");
+                Assert.True(w.Logged("#0 failed") && w.Logged("#1 failed"));
+                w.Step(0.1f);
+                Assert.Null(lift.GetComponent<MoverDriver>());
+                Assert.Null(gate.GetComponent<MoverDriver>());
+                Assert.Null(gate.GetComponent<Rigidbody>());
+                Assert.DoesNotContain(w.Log, l => l.StartsWith("Exception"));
+            }
+        }
+
+        [Fact]
         public void MoverOffsetBeforeTheClockFoldsIntoTheCycle()
         {
             using (var w = new World().Kit())

@@ -156,6 +156,28 @@ namespace BriraVel.Tests
                 Assert.True(w.Logged("to (20.00, 1.50, 0.00)"));
                 Assert.True(w.Logged("free 1.00"));
                 Assert.True(c.RagdollController.RootRigidbody.linearVelocity.x > 0f);
+                // an arc that only descends peaks where it starts
+                Ballistic.Solve(Vector3.zero, new Vector3(2f, -4f, 0f), 0.9f, 1f, out float apex);
+                Assert.Equal(0f, apex);
+            }
+        }
+
+        [Fact]
+        public void SharkLaunchLeavesSharksAlreadyThereAloneAfterItForgetsThoseSeen()
+        {
+            using (var w = new World().Kit())
+            {
+                SharkPrefab(w);
+                Scene s = w.Map();
+                w.Box("Floor", Vector3.zero, new Vector3(3, 1, 3));
+                Spot(new Vector3(0, 2, 0));
+                w.Apply(s, "{'water': {'y': -1}}");
+                var c = w.Player(new Vector3(6, 0, 0));
+                // more sharks than the seen list keeps, none of them biting
+                for (int i = 0; i < 201; i++) new GameObject("Shark").AddComponent<SharkHazard>();
+                w.Step(5f);
+                Assert.False(w.Logged("shark launch"));
+                Assert.False(c.RagdollController.IsRagdoll);
             }
         }
 
