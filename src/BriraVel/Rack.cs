@@ -129,30 +129,30 @@ namespace BriraVel
         // manager's spawned items
         private static GameObject Drop(Vector3 pos, Item item)
         {
-            var impostor = ItemSpawnManager.Instance;
+            var manager = ItemSpawnManager.Instance;
             // With no manager or prefab, Drop returns null and the spot retries later.
-            if (impostor == null || impostor.itemDropPrefab == null) return null;
+            if (manager == null || manager.itemDropPrefab == null) return null;
             // The ray starts half a metre above the spot and reaches 10 m down, so it finds ground
             // up to 9.5 m below the spot. On a miss, the spot itself is used.
             var rayStart = pos + Vector3.up * 0.5f;
             var at = pos;
             RaycastHit hit;
-            if (Physics.Raycast(rayStart, Vector3.down, out hit, 10f, impostor.groundMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(rayStart, Vector3.down, out hit, 10f, manager.groundMask, QueryTriggerInteraction.Ignore))
                 at = hit.point;
-            var go = UnityEngine.Object.Instantiate(impostor.itemDropPrefab, at, Quaternion.identity);
+            var go = UnityEngine.Object.Instantiate(manager.itemDropPrefab, at, Quaternion.identity);
             var ped = go.GetComponent<ItemDropPedestal>();
             if (ped == null) { UnityEngine.Object.Destroy(go); AGDKit.Kit.Warn("racks: itemDropPrefab has no ItemDropPedestal"); return null; }
             ped.item = item;
-            AGDKit.Reflect.Set(ped, "itemSpawnManager", impostor);
+            AGDKit.Reflect.Set(ped, "itemSpawnManager", manager);
             // If spawning throws, the instance is destroyed and the exception goes on to Update,
             // which turns the racks off.
             try { InstanceFinder.ServerManager.Spawn(go); }
             catch { UnityEngine.Object.Destroy(go); throw; }
-            var live = AGDKit.Reflect.Get<List<GameObject>>(impostor, "_spawnedItems");
+            var live = AGDKit.Reflect.Get<List<GameObject>>(manager, "_spawnedItems");
             // The pedestal is added to the manager's list only if that field could be read.
             if (live != null) live.Add(go);
             // The coroutine runs on the manager, not on this driver.
-            impostor.StartCoroutine(Activate(go));
+            manager.StartCoroutine(Activate(go));
             return go;
         }
 
