@@ -33,14 +33,14 @@ namespace BriraVel
                     if (!index.ContainsKey(t.name)) index[t.name] = t;
 
             List<string> made = new List<string>();
-            int failures = 0;
+            int entry = 0;
             foreach (JToken v in list)
             {
                 // Entries that are not JSON objects are skipped and leave no line in the report.
                 JObject o = v as JObject; if (o == null) continue;
                 string root = (string)o["root"];
                 Transform parent;
-                if (root == null || !index.TryGetValue(root, out parent)) { made.Add("zone " + failures++ + ": no object " + (root ?? "(no root)")); continue; }
+                if (root == null || !index.TryGetValue(root, out parent)) { made.Add("zone " + entry++ + ": no object " + (root ?? "(no root)")); continue; }
 
                 // the footprint: the region's own renderers, else anything collidable under it.
                 Bounds b = new Bounds(parent.position, Vector3.zero); bool any = false;
@@ -57,7 +57,7 @@ namespace BriraVel
                 }
                 // A footprint under 0.1 m on x or z is rejected, so a single line or point of
                 // geometry cannot become a zone.
-                if (!any || b.size.x < 0.1f || b.size.z < 0.1f) { made.Add(root + ": no renderer or collider to size the zone"); failures++; continue; }
+                if (!any || b.size.x < 0.1f || b.size.z < 0.1f) { made.Add(root + ": no renderer or collider to size the zone"); entry++; continue; }
 
                 float height = o["height"] != null ? (float)o["height"] : 2.0f;
                 string water = (string)o["water"];
@@ -121,7 +121,7 @@ namespace BriraVel
                 // Reads like "Root 12.0x8.0 m (puts out fire)", or "nothing" when the zone has no
                 // effect.
                 made.Add(root + " " + b.size.x.ToString("0.0") + "x" + b.size.z.ToString("0.0") + " m (" + (info.Count > 0 ? string.Join(", ", info.ToArray()) : "nothing") + ")");
-                failures++;
+                entry++;
             }
             return "zones: " + string.Join("; ", made.ToArray());
         }
