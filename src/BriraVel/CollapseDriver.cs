@@ -124,7 +124,7 @@ namespace BriraVel
             if (live) _sawSession = true;
             else if (_sawSession) return -1;
             else mgr = null;
-            int total = 0, gone = 0;
+            int empty = 0, gone = 0;
             foreach (var grp in Groups)
             {
                 int n = 0;
@@ -142,12 +142,12 @@ namespace BriraVel
                     if (!g) { all = false; break; }
                 }
                 // A group with every piece missing is neither gone nor intact.
-                if (n == 0) total++; // every piece of the group is missing: not a verdict
+                if (n == 0) empty++; // every piece of the group is missing: not a verdict
                 else if (all) gone++;
             }
             // When every group has no pieces left, or there are no groups at all, there is no
             // verdict.
-            if (total == Groups.Length) return -1;
+            if (empty == Groups.Length) return -1;
             // A Need of zero or less fires as soon as any group still has a piece.
             return gone >= Need ? 1 : 0;
         }
