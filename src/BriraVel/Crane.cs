@@ -112,14 +112,14 @@ namespace BriraVel
             };
             // Reflect.Set only logs on failure. If the build no longer has one of these names, the hitbox is
             // dropped rather than left as a damager with kill on and no damage.
-            var ok = Reflect.Get<object>(dm, "kill");
-            var dg = Reflect.Get<object>(dm, "damage");
+            var kill = Reflect.Get<object>(dm, "kill");
+            var dealt = Reflect.Get<object>(dm, "damage");
             // The hitbox is dropped if kill reads as anything but false, or if damage does not
             // read back as the value set.
-            if (!(ok is bool) || (bool)ok || !(dg is float) || Math.Abs((float)dg - dmg) > 0.01f)
+            if (!(kill is bool) || (bool)kill || !(dealt is float) || Math.Abs((float)dealt - dmg) > 0.01f)
             {
                 UnityEngine.Object.Destroy(box);
-                return "crane: Damager fields did not take (kill " + ok + ", damage " + dg + "): the crane swings without a hit";
+                return "crane: Damager fields did not take (kill " + kill + ", damage " + dealt + "): the crane swings without a hit";
             }
             d.Hit = col;
             box.SetActive(true);
