@@ -93,16 +93,15 @@ namespace BriraVel
             if (weapon != null) Reflect.Set(d, "item", weapon);
             // On a hit, place the force point so the victim is thrown along the swing and outward
             // from the crane.
-            Transform rootT = root;
             // The direction of the turn decides which way along the swing victims are thrown.
             float sign = drive.Step >= 0f ? 1f : -1f;
             d.OnHitCharacter += (CoreCharacterController victim) =>
             {
                 try
                 {
-                    Vector3 vp = victim.transform.position, craneP = rootT.position;
+                    Vector3 vp = victim.transform.position, craneP = root.position;
                     Vector3 flat = new Vector3(vp.x - craneP.x, 0f, vp.z - craneP.z);
-                    if (flat.sqrMagnitude < 0.01f) flat = rootT.right;   // dead centre: fall back to the crane's own +X
+                    if (flat.sqrMagnitude < 0.01f) flat = root.right;   // dead centre: fall back to the crane's own +X
                     flat.y = 0f; flat.Normalize();
                     // Tangent plus outward push: with 0.8, the throw is about 39 degrees out from
                     // the line of the swing.

@@ -86,18 +86,17 @@ namespace BriraVel
             if (killItem != null) Reflect.Set(dm, "item", killItem);
 
             // on each hit the push point goes behind the victim along the turn, tilted outward from the pivot
-            Transform rootT = root;
             float sign = d.Step >= 0f ? 1f : -1f;
             dm.OnHitCharacter += (victim) =>
             {
                 try
                 {
                     var p = victim.transform.position;
-                    var pr = rootT.position;
+                    var pr = root.position;
                     var along = new Vector3(p.x - pr.x, 0f, p.z - pr.z);
                     // A victim within 0.1 m of the pivot, measured flat, gives no direction, so
                     // the arm's right is used.
-                    if (along.sqrMagnitude < 0.01f) along = rootT.right;
+                    if (along.sqrMagnitude < 0.01f) along = root.right;
                     along.y = 0f;
                     along.Normalize();
                     // Example with the pivot at the origin, a victim at (5,0,0), sign 1 and out

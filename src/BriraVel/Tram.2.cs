@@ -97,14 +97,12 @@ namespace BriraVel
             if (trainItem != null) Reflect.Set(dmg, "item", trainItem);
             // on each hit, put the force point 20 m from the car's centre on the side away from
             // the victim and 1 m up, so the push throws the victim off the track
-            bool alongX = d.AlongX;
-            Transform rootT = root;
             dmg.OnHitCharacter += victim =>
             {
                 try
                 {
-                    Vector3 p = victim.transform.position, c = rootT.position;
-                    if (alongX)
+                    Vector3 p = victim.transform.position, c = root.position;
+                    if (d.AlongX)
                     {
                         float side = p.z >= c.z ? 1f : -1f;
                         // For a tram along x, a victim at greater z than the centre gets the push

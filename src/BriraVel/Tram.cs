@@ -92,8 +92,6 @@ namespace BriraVel
                 AGDKit.Reflect.Set(damager, "item", train);
             // the shove comes from 20 m off the side the victim is not on, so
             // it pushes them sideways away from the track
-            var alongX = d.AlongX;
-            var rootT = root;
             // The side is found on the cross axis relative to the car's centre, and a victim
             // exactly on the centre line counts as the + side. Along x, a car at z=0 and a victim
             // at z=0.5 put the force point at z=-20, level with the victim along the line.
@@ -102,8 +100,8 @@ namespace BriraVel
                 try
                 {
                     var at = victim.transform.position;
-                    var car = rootT.position;
-                    if (alongX)
+                    var car = root.position;
+                    if (d.AlongX)
                     {
                         var side = at.z >= car.z ? 1f : -1f;
                         from.position = new Vector3(at.x, car.y + 1f, car.z - side * 20f);
