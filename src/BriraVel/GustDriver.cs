@@ -374,7 +374,7 @@ namespace BriraVel
         /// Pushes the characters we own along the wind, on our own client; the owning
         /// client's controller wins, so it is their velocity, not a fight over one we lost.
         /// </summary>
-        void PushMe(Vector3 w, Vector3 up, float f)
+        void PushMe(Vector3 w, Vector3 upwind, float f)
         {
             if (_chars == null) return;
             for (int i = 0; i < _chars.Length; i++)
@@ -396,9 +396,9 @@ namespace BriraVel
                 // reaches Speed the push stops, which caps how fast the wind carries anyone.
                 if (Floating(c) || vel >= Speed) continue;
                 float scale = 1f;
-                // `up` is the direction the wind comes from. A braced character in the open keeps
+                // `upwind` is the direction the wind comes from. A braced character in the open keeps
                 // 10% of the push, and a sheltered one keeps 15% whether braced or not.
-                if (Exposed(pos, up))
+                if (Exposed(pos, upwind))
                 {
                     // standing square into it, bracing
                     if (IsBraced(c)) { scale = 0.1f; if (c == _me) BracedFrames++; }
@@ -419,12 +419,12 @@ namespace BriraVel
         /// A look into the wind from chest height: anything on the shelter layers within
         /// Shelter metres covers you.
         /// </summary>
-        bool Exposed(Vector3 pos, Vector3 up)
+        bool Exposed(Vector3 pos, Vector3 upwind)
         {
             // A Shelter of 0 or less means nobody is ever covered. The ray is cast from 1.3 m
             // above the feet toward where the wind comes from, and ignores triggers.
             return Shelter <= 0f
-                || !Physics.Raycast(pos + Vector3.up * 1.3f, up, Shelter, _shelterMask, QueryTriggerInteraction.Ignore);
+                || !Physics.Raycast(pos + Vector3.up * 1.3f, upwind, Shelter, _shelterMask, QueryTriggerInteraction.Ignore);
         }
 
         // registers the gust's messages with the mod network
@@ -547,7 +547,7 @@ namespace BriraVel
 
         /// <summary>Whoever stands exposed and does not hold the brace is thrown into
         /// ragdoll, once per gust, by the host.</summary>
-        void KnockDown(long n, Vector3 w, Vector3 up)
+        void KnockDown(long n, Vector3 w, Vector3 upwind)
         {
             if (!Brace || Knock <= 0f || !InstanceFinder.IsServerStarted || _chars == null) return;
             // A new cycle empties the list, so each character can be knocked down at most once per
@@ -557,7 +557,7 @@ namespace BriraVel
             {
                 CoreCharacterController c = _chars[i];
                 if (c == null || c.Player == null || !c.IsAlive || c.isGhost) continue;
-                if (_knocked.Contains(c.ObjectId) || IsBraced(c) || !Exposed(c.transform.position, up)) continue;
+                if (_knocked.Contains(c.ObjectId) || IsBraced(c) || !Exposed(c.transform.position, upwind)) continue;
                 RagdollController rc = c.RagdollController;
                 if (rc == null) continue;
                 try { if (rc.IsRagdoll) continue; }
