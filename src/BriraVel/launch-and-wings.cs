@@ -210,7 +210,7 @@ namespace BriraVel
         private bool _noModel;
         private bool _logged;
         public static int Shown;
-        private static FieldInfo _sound;
+        private static FieldInfo _soundField;
         private static bool _boneLogged;
 
         public WingsLook(MonoBehaviour host)
@@ -232,8 +232,8 @@ namespace BriraVel
                 bool have = false;
                 for (int j = 0; j < _rigs.Count && !have; j++) have = _rigs[j].V == all[i];
                 if (have) continue;
-                GameObject fx = global::AGDKit.Reflect.Get<GameObject>(all[i], "floatingEffect");
-                CharacterModelController m = global::AGDKit.Reflect.Get<CharacterModelController>(all[i], "characterModel");
+                GameObject fx = AGDKit.Reflect.Get<GameObject>(all[i], "floatingEffect");
+                CharacterModelController m = AGDKit.Reflect.Get<CharacterModelController>(all[i], "characterModel");
                 if (fx == null || m == null) continue;
                 _rigs.Add(new Rig { V = all[i], C = m.CharacterController, Fx = fx });
             }
@@ -404,23 +404,23 @@ namespace BriraVel
         {
             try
             {
-                if (_sound == null)
-                    _sound = typeof(CharacterVisuals).GetField("_floatingInstance",
+                if (_soundField == null)
+                    _soundField = typeof(CharacterVisuals).GetField("_floatingInstance",
                         BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (_sound == null) return;
+                if (_soundField == null) return;
                 // EventInstance is a handle, so muting the unboxed copy silences the playing
                 // sound.
-                FMOD.Studio.EventInstance sound = (FMOD.Studio.EventInstance)_sound.GetValue(r.V);
+                FMOD.Studio.EventInstance sound = (FMOD.Studio.EventInstance)_soundField.GetValue(r.V);
                 if (sound.isValid()) sound.setVolume(0f);
             }
             catch (System.Exception e)
             {
                 // The cached field is dropped so the next call looks it up afresh. A lookup that
                 // itself throws is not logged.
-                if (_sound != null)
+                if (_soundField != null)
                 {
                     AGDKit.Kit.Log("[wings] mute: " + e.Message);
-                    _sound = null;
+                    _soundField = null;
                 }
             }
         }
