@@ -88,9 +88,9 @@ namespace BriraVel
             this._nextCheck = Time.time + 0.25f;
             // Only the server spawns, checks or respawns anything.
             if (!InstanceFinder.IsServerStarted) return;
-            var dispute = global::Core.DisputeManager.Instance;
+            var dispute = Core.DisputeManager.Instance;
             var playing = dispute != null
-                && dispute.StateMachine.CurrentState == global::Core.DisputeRoundState.DisputeInProgress;
+                && dispute.StateMachine.CurrentState == Core.DisputeRoundState.DisputeInProgress;
             if (!playing)
             {
                 // Leaving the round despawns everything once and resets each entry, so the next
