@@ -362,8 +362,8 @@ namespace AGDKit {
                 if (f != null) t.font = f;
                 try {
                     // A hard shadow is the page's ink: the presets all blur.
-                    if (_textMat == null || _textMat.mainTexture != ((TMP_Asset)t.font).material.mainTexture) {
-                        _textMat = new Material(((TMP_Asset)t.font).material);
+                    if (_textMat == null || _textMat.mainTexture != t.font.material.mainTexture) {
+                        _textMat = new Material(t.font.material);
                         _textMat.EnableKeyword("UNDERLAY_ON");
                         _textMat.SetColor("_UnderlayColor", new Color(0, 0, 0, .7f));
                         _textMat.SetFloat("_UnderlayOffsetX", .6f);
