@@ -181,7 +181,7 @@ namespace BriraVel
                 var levels = Kit.Design.levels;
                 // The first existing level serves as a template for availability, fallback icon
                 // and string table.
-                var clone = levels.Count > 0 ? levels[0] : null;
+                var template = levels.Count > 0 ? levels[0] : null;
                 foreach (var pm in maps)
                 {
                     // Scenes the game already lists are left alone.
@@ -189,10 +189,10 @@ namespace BriraVel
                     var e = new Core.GameDesignData.MapEntry();
                     e.scenes = new[] { pm.Scene };
                     e.maxItemSpawnMultiplier = pm.Mult;
-                    if (clone != null) e.availability = clone.availability;
-                    e.icon = LoadIcon(pm.Icon) ?? (clone != null ? clone.icon : null);
+                    if (template != null) e.availability = template.availability;
+                    e.icon = LoadIcon(pm.Icon) ?? (template != null ? template.icon : null);
                     var title = new UnityEngine.Localization.LocalizedString();
-                    if (clone != null && clone.levelTitle != null) title.TableReference = clone.levelTitle.TableReference;
+                    if (template != null && template.levelTitle != null) title.TableReference = template.levelTitle.TableReference;
                     // The title entry key must match the one AddStrings writes into the tables.
                     title.TableEntryReference = Key(pm);
                     e.levelTitle = title;
