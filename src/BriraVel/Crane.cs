@@ -12,7 +12,7 @@ namespace BriraVel
     /// <summary>
     /// A turning set piece. The arm turns `step` degrees over `swing` seconds and then rests for `wait` seconds.
     /// Anything the arm's Damager touches is hurt and pushed along the turn. Before each turn the warning
-    /// lights flash and a bell rings, so the player can step clear. The piece is built from one material call
+    /// lights flash and a bell rings, so the player can step clear. The piece is built from the "crane" section
     /// with these keys:
     /// {"root":"CraneSlew","step":180,"swing":7,"wait":6,"warnLead":2.5,
     ///  "hitbox":[x,y,z,w,h,d],"damage":15,"force":180,"up":120,"out":0.8,"warn":"...","bell":"(FMOD event GUID)"}

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace BriraVel
 {
-    // A map's placed objects: placeables.json lists mod object ids with a
+    // A map's placed objects: its "placeables" section lists mod object ids with a
     // position, a yaw, optional args and an optional respawn time
     internal static class Placeables
     {

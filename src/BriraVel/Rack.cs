@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace BriraVel
 {
-    // rack.json: spots where the game's item drop pedestal keeps putting down
+    // The "racks" section: spots where the game's item drop pedestal keeps putting down
     // one named item, the first after `first` seconds and the next `every`
     // seconds after the last one was taken
     internal static class Rack
@@ -42,7 +42,7 @@ namespace BriraVel
         }
     }
 
-    // rack.json's driver: on the server it drops a pedestal on each spot when
+    // The racks' driver: on the server it drops a pedestal on each spot when
     // its time comes and waits until that pedestal is gone before counting
     // down to the next
     internal class RackDriver : MonoBehaviour

@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace BriraVel
 {
-    // tram.json: a tram that runs a fixed line back and forth, up to speed and
+    // The "tram" section: a tram that runs a fixed line back and forth, up to speed and
     // then back down to a stop at each end with a wait between. A trigger box
     // on the car carries the game's own Damager, which hits and shoves anyone
     // it touches sideways off the line
