@@ -372,10 +372,10 @@ namespace BriraVel
             sh.radius = radius;
             if (shape == ParticleSystemShapeType.Circle)
             {
-                var lido = ps.limitVelocityOverLifetime;
-                lido.enabled = true;
-                lido.dampen = 0.12f;
-                lido.limit = 1.5f;
+                var limit = ps.limitVelocityOverLifetime;
+                limit.enabled = true;
+                limit.dampen = 0.12f;
+                limit.limit = 1.5f;
             }
             var sz = ps.sizeOverLifetime;
             sz.enabled = true;

@@ -112,9 +112,9 @@ namespace BriraVel
         // behind the victim, on the flat line from the box centre, so the throw goes away from the mover.
         static string Hitbox(Transform root, MoverDriver d, JObject o, Vector3 centre, Vector3 size)
         {
-            string clue;
-            d.Hit = MakeHitbox(root, o, centre, size, d.Always, out clue);
-            return clue;
+            string info;
+            d.Hit = MakeHitbox(root, o, centre, size, d.Always, out info);
+            return info;
         }
         public static Collider MakeHitbox(Transform root, JObject o, Vector3 centre, Vector3 size, bool always, out string log)
         {
