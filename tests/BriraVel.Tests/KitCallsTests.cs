@@ -15,7 +15,7 @@ using Factory = System.Func<UnityEngine.Vector3, UnityEngine.Quaternion, System.
 
 namespace BriraVel.Tests
 {
-    // The kit's calls that other mods use (issue 10): one test per call group, then its rules.
+    // The kit's calls that other mods use: one test per call group, then its rules.
     public class KitCallsTests
     {
         const string BundleJson = @"{ 'prefabs': [ { 'name': 'Lamp', 'children': [ { 'name': 'Shade', 'components': [

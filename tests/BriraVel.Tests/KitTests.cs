@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BriraVel.Tests
 {
-    // The rules of the kit's own classes that the jobs rest on (issue 3).
+    // The rules of the kit's own classes that the map kit's sections rest on.
     public class KitTests
     {
         class Health { int _hp = 3; }
