@@ -146,6 +146,7 @@ namespace AGDKit {
             const float TrackX = 84f;    // track's left edge, after the medallion
             const float TrackRight = 20f;
             const float TrackY = 11f, TrackH = 17f;   // the track, anchored from the bottom
+            const float FillH = TrackH - 6f;          // the fill, 3 in from the track's top and bottom
             const float Medal = 82f;
 
             public void Build(Texture2D icon, Color tint) {
@@ -178,7 +179,7 @@ namespace AGDKit {
 
                 // The fill's height is the 17 track minus 3 at the top and 3 at the bottom, so its
                 // sliced ends come out round.
-                _fill = Img("Fill", _trackRt, _pill, tint, TrackH - 6f);
+                _fill = Img("Fill", _trackRt, _pill, tint, FillH);
                 _fillRt = _fill.rectTransform;
                 _fillRt.anchorMin = new Vector2(0, 0); _fillRt.anchorMax = new Vector2(0, 1);
                 _fillRt.pivot = new Vector2(0, .5f);
@@ -294,7 +295,7 @@ namespace AGDKit {
                 // The fill is never narrower than 11, its own height, so at any fill above zero it
                 // shows as a round lozenge. The fill's width equals cap: with a 336-wide track,
                 // inner is 330, and a fill of .5 gives 170.5.
-                float cap = Mathf.Lerp(TrackH - 6f, inner, _shownFill); // never thinner than a lozenge
+                float cap = Mathf.Lerp(FillH, inner, _shownFill); // never thinner than a lozenge
                 _fillRt.offsetMax = new Vector2(3f + cap, -3f);
                 // Below .005 the fill is hidden, since the 11-wide lozenge would otherwise still
                 // show at zero.
